@@ -45,7 +45,7 @@ namespace SiteMonitorEnterprise
                     EventLog.CreateEventSource("SiteMonitorEnterprise", sLog);
                 }
                 EventLog.Source = "SiteMonitorEnterprise";
-                string dir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+                string dir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 string file = Path.Combine(Path.Combine(dir, "Data"), "portconfig.xml");
                 try
                 {
@@ -88,7 +88,7 @@ namespace SiteMonitorEnterprise
                 {
                     try
                     {
-                        string wwwroot = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "www");
+                        string wwwroot = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "www");
                         cassini = new Server(ports.WebPort, webvirtualpath, wwwroot);
                         cassini.Start();
                     }
@@ -146,7 +146,7 @@ namespace SiteMonitorEnterprise
                     ServiceMetadataBehavior mb = new ServiceMetadataBehavior();
                     mb.HttpGetEnabled = true;
                     wcfhost.Description.Behaviors.Add(mb);
-                    var binding = new WSHttpBinding();
+                    var binding = new WSHttpBinding(SecurityMode.None);
 
                     binding.HostNameComparisonMode = HostNameComparisonMode.Exact;
                     wcfhost.AddServiceEndpoint(h.Host.WCFContract, binding, "http://" + ports.GetHost() + ":" + ports.RemotingPort + "/" + h.Host.Name);

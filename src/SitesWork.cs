@@ -42,7 +42,7 @@ namespace SiteMonitorEnterprise
             this.portsConfiguration = portsConfig;
             this.parent = service;
 
-            string mypath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string mypath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             dataPath = Path.Combine(mypath, "Data");
             logPath = Path.Combine(mypath, "Logs");
 
@@ -264,7 +264,7 @@ namespace SiteMonitorEnterprise
 
         private System.ServiceModel.WSHttpBinding _CreateBinding()
         {
-            WSHttpBinding wsHttpBinding = new WSHttpBinding();
+            WSHttpBinding wsHttpBinding = new WSHttpBinding(SecurityMode.None);
             wsHttpBinding.MaxReceivedMessageSize = 9999999;
             wsHttpBinding.SendTimeout = new TimeSpan(0, 10, 0);
             wsHttpBinding.ReceiveTimeout = new TimeSpan(0, 10, 0);
@@ -983,7 +983,7 @@ namespace SiteMonitorEnterprise
 
         private void NotificationsSound(string soundFile, ActivityLog al, int repeat)
         {
-            string bin = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string bin = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             try
             {
                 if (repeat <= 0)

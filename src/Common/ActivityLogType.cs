@@ -1,0 +1,9 @@
+namespace SiteMonitorE.Common
+{
+    public enum ActivityLogType
+    {
+        Normal,
+        Important,
+        Failure
+    }
+}

@@ -1,0 +1,9 @@
+namespace SiteMonitorE.Common
+{
+    public enum EmailPorto
+    {
+        Port25,
+        Port587,
+        Gmail
+    }
+}

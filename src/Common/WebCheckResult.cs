@@ -1,0 +1,10 @@
+namespace SiteMonitorE.Common
+{
+    public enum WebCheckResult
+    {
+        Never,
+        Positive,
+        Negative,
+        NoMatch
+    }
+}
