@@ -69,6 +69,11 @@ namespace SiteMonitorEnterprise.Tests
 
                     web.Page("/site", 200, "up");
                     SMSGateway.lastSMS.Clear();
+                    p = Preferences.Load(Path.Combine(ServiceRun.Data, "smeconfig.xml"));
+                    p.emailporto = (int)EmailPorto.Port587;
+                    p.emailuser = "sme";
+                    p.emailpass = EncDec.encrypt("secret", "ENCRYPTION_KEY_PLACEHOLDER");
+                    Preferences.Save(Path.Combine(ServiceRun.Data, "smeconfig.xml"), p);
                     service.Tick();
                     Assert.Contains(smtp.ReceivedEmail, m => m.Subject == "SiteMonitor: shop is up again");
                     Assert.Contains(web.Requests, r => r.Contains("shop is up"));
