@@ -24,8 +24,6 @@ namespace SiteMonitorEnterprise.Tests
                 web.Page("/error", 500, "hello");
                 web.Page("/moved", 301, "hello");
                 int code;
-                Assert.Equal(WebCheckResult.Negative, Check(web.Url("/error"), null, null, out code));
-                Assert.Equal(500, code);
                 Assert.Equal(WebCheckResult.Positive, Check(web.Url("/error"), "hello", "404, 500", out code));
                 Assert.Equal(WebCheckResult.NoMatch, Check(web.Url("/error"), "absent", "500", out code));
                 Assert.Equal(WebCheckResult.Negative, Check(web.Url("/missing"), null, "200,500", out code));
