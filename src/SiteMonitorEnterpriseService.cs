@@ -120,7 +120,6 @@ namespace SiteMonitorEnterprise
                 }
                 catch
                 {
-                    EventLog.Clear();
                 }
                 Trace.WriteLine("error:Start Error " + ex.Message);
 
@@ -155,8 +154,8 @@ namespace SiteMonitorEnterprise
                     var mexBinding = new BasicHttpBinding();
                     mexBinding.HostNameComparisonMode = HostNameComparisonMode.Exact;
                     wcfhost.AddServiceEndpoint(typeof(IMetadataExchange), mexBinding, "MEX");
-                    wcfhost.Faulted += new EventHandler(host_Faulted);
                     wcfhost.Open();
+                    wcfhost.Faulted += new EventHandler(host_Faulted);
                     h.WCFHost = wcfhost;
                     if (wcfhost.State != CommunicationState.Opened)
                     {
@@ -172,8 +171,6 @@ namespace SiteMonitorEnterprise
                     }
                     catch
                     {
-                        EventLog.Clear();
-
                     }
                     Trace.WriteLine("error:Failed to Create/Publish Service " + ex.Message);
                 }
@@ -196,8 +193,6 @@ namespace SiteMonitorEnterprise
                 }
                 catch
                 {
-                    EventLog.Clear();
-
                 }
                 Trace.WriteLine("error:Failed to Create/Publish Service " + ex.Message);
             }
@@ -225,8 +220,6 @@ namespace SiteMonitorEnterprise
                     }
                     catch
                     {
-                        EventLog.Clear();
-
                     }
                     Trace.WriteLine("error:Failed to Close Service " + ex.Message);
                 }
@@ -262,7 +255,6 @@ namespace SiteMonitorEnterprise
                 }
                 catch
                 {
-                    EventLog.Clear();
                 }
                 Trace.WriteLine("error:Failed to Stop Service " + ex.Message);
             }
@@ -280,8 +272,6 @@ namespace SiteMonitorEnterprise
                 }
                 catch
                 {
-                    EventLog.Clear();
-
                 }
                 return;
             }
@@ -300,8 +290,6 @@ namespace SiteMonitorEnterprise
                 }
                 catch
                 {
-                    EventLog.Clear();
-
                 }
                 return;
             }

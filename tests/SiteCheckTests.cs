@@ -42,6 +42,8 @@ namespace SiteMonitorEnterprise.Tests
                 Assert.Equal("POST " + web.Url("/post") + " site a=1", web.Requests[0]);
                 Check(web.Url("/post"), null, null, out code);
                 Assert.Equal("GET " + web.Url("/post") + " custom ", web.Requests[1]);
+                Assert.Equal(WebCheckResult.Positive, Check(web.Url("/post"), "posted", null, out code, null, "User-Agent: probe\nReferer: http://a/", "b=2"));
+                Assert.Equal("POST " + web.Url("/post") + " custom b=2", web.Requests[2]);
             }
         }
 

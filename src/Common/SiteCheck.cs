@@ -39,7 +39,7 @@ namespace SiteMonitorE.Common
                 {
                     HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
                     req.Timeout = HttpTimeout * 1000;
-                    req.Method = string.IsNullOrEmpty(verb) ? "GET" : verb;
+                    req.Method = string.IsNullOrEmpty(verb) ? (string.IsNullOrEmpty(postdata) ? "GET" : "POST") : verb;
                     if (!string.IsNullOrEmpty(contenttype))
                     {
                         req.ContentType = contenttype;
@@ -49,7 +49,29 @@ namespace SiteMonitorE.Common
                         int colon = line.IndexOf(':');
                         if (colon > 0)
                         {
-                            req.Headers[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
+                            string name = line.Substring(0, colon).Trim();
+                            string value = line.Substring(colon + 1).Trim();
+                            switch (name.ToLowerInvariant())
+                            {
+                                case "user-agent":
+                                    req.UserAgent = value;
+                                    break;
+                                case "accept":
+                                    req.Accept = value;
+                                    break;
+                                case "referer":
+                                    req.Referer = value;
+                                    break;
+                                case "content-type":
+                                    req.ContentType = value;
+                                    break;
+                                case "host":
+                                    req.Host = value;
+                                    break;
+                                default:
+                                    req.Headers[name] = value;
+                                    break;
+                            }
                         }
                     }
                     if (ecred)
