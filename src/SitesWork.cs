@@ -200,7 +200,7 @@ namespace SiteMonitorEnterprise
 
                             int httpStatusCode;
                             string httpDescription;
-                            TimeSpan WebResponse;
+                            TimeSpan responseTime;
 
                             string statusCodeMatch = Utilities._readStringDR(dr, "scmatch");
                             bool erequired = Utilities._readBooleanDR(dr, "ecred");
@@ -212,7 +212,7 @@ namespace SiteMonitorEnterprise
                             string postdata = Utilities._readStringDR(dr, "senddata");
 
                             WebCheckResult wcr = SiteCheck.CheckWebsiteHost(url, dr["txt"] as string, proxySettings,
-                                                                            out WebResponse, out httpDescription, out httpStatusCode,
+                                                                            out responseTime, out httpDescription, out httpStatusCode,
                                                                             erequired, euser, epass, p.customHttpHeaders, statusCodeMatch,
                                                                             httpverb, contenttype, httpheaders, postdata);
 
@@ -220,7 +220,7 @@ namespace SiteMonitorEnterprise
 
                             using (StreamWriter write = new StreamWriter(resultFilename))
                             {
-                                write.WriteLine("Result for {3} \"{1}\" [{0}] in {2}ms", wcr.ToString(), url, WebResponse.TotalMilliseconds, dr["name"]);
+                                write.WriteLine("Result for {3} \"{1}\" [{0}] in {2}ms", wcr.ToString(), url, responseTime.TotalMilliseconds, dr["name"]);
                             }
 
                             try
@@ -230,10 +230,10 @@ namespace SiteMonitorEnterprise
                                 SiteMonitorCStatus.CStatusClient wcfClient = 
                                     new SiteMonitorCStatus.CStatusClient(wsHttpBinding, endpoint);
 
-                                List<CurrentStatus> stata = CurrentStatus.Load(Path.Combine(dataPath, @"currentstatus.xml"));
-                                CurrentStatus cs = getCreateCurrentStatus(stata, url, dr);
+                                List<CurrentStatus> statuses = CurrentStatus.Load(Path.Combine(dataPath, @"currentstatus.xml"));
+                                CurrentStatus cs = getCreateCurrentStatus(statuses, url, dr);
                                 cs.wcr = wcr;
-                                cs.Response = WebResponse;
+                                cs.Response = responseTime;
                                 cs.LastCheck = DateTime.Now;
                                 cs.StatusCode = httpStatusCode;
                                 wcfClient.AddStatus(cs);
@@ -502,7 +502,7 @@ namespace SiteMonitorEnterprise
                     emt = new EmailNotificationTemplate(dataPath);
 
                     string cFile = Path.Combine(dataPath, @"currentstatus.xml");
-                    List<CurrentStatus> stata = CurrentStatus.Load(cFile);
+                    List<CurrentStatus> statuses = CurrentStatus.Load(cFile);
 
                     bool hasCheckedSites = false;
                     bool hasCheckedSitesLog = false;
@@ -566,7 +566,7 @@ namespace SiteMonitorEnterprise
                                 al.WriteEntry("Remote: " + e.Message, ActivityLogType.Failure);
                                 wcfClient = null;
                             }
-                            CurrentStatus cs = getCreateCurrentStatus(stata, url, dr);
+                            CurrentStatus cs = getCreateCurrentStatus(statuses, url, dr);
 
                             if (!cs.Enabled)
                             {
@@ -583,7 +583,7 @@ namespace SiteMonitorEnterprise
                             string httpDescription;
                             WebCheckResult wcr = WebCheckResult.Never;
 
-                            TimeSpan WebResponse;
+                            TimeSpan responseTime;
                             bool sendOnSuccessAtFirstSuccess = false;
                             bool stillFailing = false;
 
@@ -614,7 +614,7 @@ namespace SiteMonitorEnterprise
                                 string postdata = Utilities._readStringDR(dr, "senddata");
 
                                 wcr = SiteCheck.CheckWebsiteHost(url, dr["txt"] as string, proxySettings,
-                                                                                out WebResponse, out httpDescription, out httpStatusCode,
+                                                                                out responseTime, out httpDescription, out httpStatusCode,
                                                                                 erequired, euser, epass,
                                                                                 p.customHttpHeaders, statusCodeMatch, httpverb, contenttype, httpheaders, postdata);
 
@@ -627,12 +627,12 @@ namespace SiteMonitorEnterprise
                             {
                                 Trace.WriteLine("error:CheckFailed: " + ex.Message);
                                 wcr = WebCheckResult.Negative;
-                                WebResponse = new System.TimeSpan(0);
+                                responseTime = new System.TimeSpan(0);
                                 al.WriteEntry("Check Error: " + ex.Message, ActivityLogType.Failure);
                             }
 
                             cs.wcr = wcr;
-                            cs.Response = WebResponse;
+                            cs.Response = responseTime;
                             cs.LastCheck = DateTime.Now;
                             cs.StatusCode = httpStatusCode;
 
@@ -686,13 +686,13 @@ namespace SiteMonitorEnterprise
                             if (p.individualLog)
                             {
                                 siteLog = new SiteLog((dr["name"] as string), p.csvLogs);
-                                siteLog.Write(wcr, WebResponse.TotalMilliseconds, httpStatusCode);
+                                siteLog.Write(wcr, responseTime.TotalMilliseconds, httpStatusCode);
                                 siteLog.Close();
                                 siteLog.Dispose();
                             }
                             else
                             {
-                                siteLog.Write((dr["name"] as string), wcr, WebResponse.TotalMilliseconds, httpStatusCode);
+                                siteLog.Write((dr["name"] as string), wcr, responseTime.TotalMilliseconds, httpStatusCode);
                             }
 
                             /* WCF */
@@ -745,7 +745,7 @@ namespace SiteMonitorEnterprise
                     SafeDeleteFile(cFile);
                     if (!File.Exists(cFile))
                     {
-                        CurrentStatus.Save(cFile, stata);
+                        CurrentStatus.Save(cFile, statuses);
                     }
                 }
                 catch (CommunicationException e)
@@ -918,8 +918,8 @@ namespace SiteMonitorEnterprise
                         {
                             try
                             {
-                                bool ssentEmail = NotificationEMAIL(url, preferences, dr, al, wcr, "is down");
-                                sentEmailFailures[url] = ssentEmail;
+                                bool sentEmail = NotificationEMAIL(url, preferences, dr, al, wcr, "is down");
+                                sentEmailFailures[url] = sentEmail;
                             }
                             catch (Exception se)
                             {
@@ -1039,7 +1039,7 @@ namespace SiteMonitorEnterprise
                             al.WriteEntry("Sending SMS using " + iSMSGateway.SMSGatewayName, ActivityLogType.Normal);
 
                             const string SMSMessage = "{0} {2}: {1}. SiteMonitor";
-                            String SMSday = String.Format(SMSMessage, drname, wcr.ToString(), msgSnippet);
+                            String SMSText = String.Format(SMSMessage, drname, wcr.ToString(), msgSnippet);
 
                             string[] sendTo = null;
                             if (!string.IsNullOrEmpty(preferences.smsTo))
@@ -1082,7 +1082,7 @@ namespace SiteMonitorEnterprise
                                 bool somesent = false;
                                 foreach (string st in sendTo)
                                 {
-                                    if (SMSGateway.SendSMS(iSMSGateway, preferences, SMSday, st))
+                                    if (SMSGateway.SendSMS(iSMSGateway, preferences, SMSText, st))
                                     {
                                         somesent = true;
                                     }
@@ -1100,7 +1100,7 @@ namespace SiteMonitorEnterprise
                             }
                             else
                             {
-                                if (SMSGateway.SendSMS(iSMSGateway, preferences, SMSday, sendTo[0]))
+                                if (SMSGateway.SendSMS(iSMSGateway, preferences, SMSText, sendTo[0]))
                                 {
                                     SMSGateway.lastSMS.Add(drname, DateTime.Now);
                                     al.WriteEntry("SMS Sent.", ActivityLogType.Normal);
@@ -1292,9 +1292,9 @@ namespace SiteMonitorEnterprise
                     Trace.WriteLine("Log Truncation...OK");
                 }
             }
-            catch (Exception http)
+            catch (Exception ex)
             {
-                Trace.WriteLine("error:TruncateLogs: " + http.Message);
+                Trace.WriteLine("error:TruncateLogs: " + ex.Message);
                 return;
             }
         }

@@ -15,7 +15,7 @@ namespace SiteMonitorEnterprise
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
     public class CStatus : ICStatus, IWCFHost
     {
-        private readonly List<CurrentStatus> stata = new List<CurrentStatus>();
+        private readonly List<CurrentStatus> statuses = new List<CurrentStatus>();
         private readonly Dictionary<string, CurrentStatus> lastOK = new Dictionary<string, CurrentStatus>(StringComparer.InvariantCultureIgnoreCase);
         private string logsFolder;
 
@@ -41,10 +41,10 @@ namespace SiteMonitorEnterprise
 
         public void AddStatus(CurrentStatus cs)
         {
-            lock (stata)
+            lock (statuses)
             {
-                stata.RemoveAll(s => string.Equals(s.URL, cs.URL, StringComparison.InvariantCultureIgnoreCase));
-                stata.Add(cs);
+                statuses.RemoveAll(s => string.Equals(s.URL, cs.URL, StringComparison.InvariantCultureIgnoreCase));
+                statuses.Add(cs);
                 if (cs.wcr == WebCheckResult.Positive)
                 {
                     lastOK[cs.URL] = cs;
@@ -54,15 +54,15 @@ namespace SiteMonitorEnterprise
 
         public CurrentStatus[] GetStatus()
         {
-            lock (stata)
+            lock (statuses)
             {
-                return stata.ToArray();
+                return statuses.ToArray();
             }
         }
 
         public CurrentStatus[] GetLastOKStatus()
         {
-            lock (stata)
+            lock (statuses)
             {
                 return lastOK.Values.ToArray();
             }
@@ -70,10 +70,10 @@ namespace SiteMonitorEnterprise
 
         public bool RemoveStatus(string url)
         {
-            lock (stata)
+            lock (statuses)
             {
                 lastOK.Remove(url);
-                return stata.RemoveAll(s => string.Equals(s.URL, url, StringComparison.InvariantCultureIgnoreCase)) > 0;
+                return statuses.RemoveAll(s => string.Equals(s.URL, url, StringComparison.InvariantCultureIgnoreCase)) > 0;
             }
         }
 
