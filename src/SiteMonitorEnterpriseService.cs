@@ -140,8 +140,7 @@ namespace SiteMonitorEnterprise
                 }
                 try
                 {
-                    ServiceHost wcfhost = h.WCFHost;
-                    wcfhost = new ServiceHost(h.Host, new Uri("http://" + ports.GetHost() + ":" + ports.RemotingPort + "/" + h.Host.Name));
+                    ServiceHost wcfhost = new ServiceHost(h.Host, new Uri("http://" + ports.GetHost() + ":" + ports.RemotingPort + "/" + h.Host.Name));
                     ServiceMetadataBehavior mb = new ServiceMetadataBehavior();
                     mb.HttpGetEnabled = true;
                     wcfhost.Description.Behaviors.Add(mb);

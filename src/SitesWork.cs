@@ -296,9 +296,7 @@ namespace SiteMonitorEnterprise
                 WSHttpBinding wsHttpBinding = _CreateBinding();
                 EndpointAddress endpoint = new EndpointAddress("http://" + this.portsConfiguration.GetHost() + ":" + this.portsConfiguration.RemotingPort + "/Status");
                 
-                SiteMonitorCStatus.CStatusClient wcfClient = null;
-
-                wcfClient = new SiteMonitorCStatus.CStatusClient(wsHttpBinding, endpoint);
+                SiteMonitorCStatus.CStatusClient wcfClient = new SiteMonitorCStatus.CStatusClient(wsHttpBinding, endpoint);
                 
                 foreach (DataRow dr in urlDS.Tables[0].Rows)
                 {
@@ -1210,7 +1208,7 @@ namespace SiteMonitorEnterprise
                             {
                                 string passunlocked = null;
 
-                                using (SwapCulture sj = SwapCulture.Swap(preferences.uiCulture))
+                                using (SwapCulture.Swap(preferences.uiCulture))
                                 {
                                     passunlocked = EncDec.decrypt(preferences.emailpass, "ENCRYPTION_KEY_PLACEHOLDER");
                                 }
@@ -1237,7 +1235,7 @@ namespace SiteMonitorEnterprise
                             {
                                 string passunlocked = null;
 
-                                using (SwapCulture sj = SwapCulture.Swap(preferences.uiCulture))
+                                using (SwapCulture.Swap(preferences.uiCulture))
                                 {
                                     passunlocked = EncDec.decrypt(preferences.emailpass, "ENCRYPTION_KEY_PLACEHOLDER");
                                 }
